@@ -25,6 +25,8 @@ namespace Quabetia.SimHub.Devices
         private const string OutputModeSettingKey = "QuabetiaOutputMode";
         private const string LedSourceSettingKey = "QuabetiaLedSource";
         private const string BoundSerialSettingKey = "QuabetiaBoundSerial";
+        /// <summary>Title of the device page, which shows link, telemetry and screen status.</summary>
+        private const string CompositeLabel = "Link, telemetry and screen";
 
         private readonly QuabetiaDeviceModel _model;
         private readonly TelemetryResolver _telemetry;
@@ -52,6 +54,7 @@ namespace Quabetia.SimHub.Devices
             _usb.FrameRequeueNeeded += OnFrameRequeueNeeded;
             _usb.TelemetryMapReceived += OnTelemetryMapReceived;
             _usb.TelemetryMapFailed += OnTelemetryMapFailed;
+            _usb.ButtonStateReceived += ReportButton;
         }
 
         private void OnTelemetryMapReceived(string json)
@@ -262,9 +265,9 @@ namespace Quabetia.SimHub.Devices
                 else
                 {
                     _holdLogged = false;
-                    // Telemetry is only sent when there is a new value and the rendered screen is
-                    // the output.
-                    if (newValue && DisplaySettings.OutputMode == OutputMode.RenderedScreen)
+                    // Telemetry is only sent when there is a new value and telemetry only is the
+                    // output, where the wheel renders itself from the values.
+                    if (newValue && DisplaySettings.OutputMode == OutputMode.TelemetryOnly)
                         _transport.SendTelemetry(_telemetry.Values);
                 }
             }

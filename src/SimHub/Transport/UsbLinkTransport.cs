@@ -91,6 +91,9 @@ namespace Quabetia.SimHub.Transport
         /// <summary>The wheel needs a fresh keyframe (new session or wheel request).</summary>
         public event Action KeyframeRequested;
         public event Action<DeviceInfo> DeviceInfoReceived;
+        /// <summary>A wheel button's number (from 1) and whether it is pressed, for every button
+        /// in each input-state message.</summary>
+        public event Action<int, bool> ButtonStateReceived;
 
         public string Name { get { return "USB (UsbLink)"; } }
         public bool IsConnected { get { return _connected; } }
@@ -215,6 +218,16 @@ namespace Quabetia.SimHub.Transport
 
                         var kf = KeyframeRequested;
                         if (kf != null) kf();
+                    }
+
+                    // Wheel button state (interface 6, ID 0xC0): a little-endian bitmask, bit 0
+                    // being button 1. Every bit is reported; the listener drops repeats.
+                    if (pkt != null && pkt.Item1 == 6 && pkt.Item2 == 0xC0)
+                    {
+                        var buttons = ButtonStateReceived;
+                        if (buttons != null)
+                            for (int bit = 0; bit < pkt.Item3.Length * 8; bit++)
+                                buttons(bit + 1, (pkt.Item3[bit >> 3] & (1 << (bit & 7))) != 0);
                     }
 
                     if ((DateTime.UtcNow - lastKeepalive).TotalMilliseconds >= KeepaliveMs)

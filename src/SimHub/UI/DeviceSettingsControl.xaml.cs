@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Quabetia.SimHub.Devices;
 using Quabetia.SimHub.Mmf;
+using Quabetia.SimHub.Settings;
 using Quabetia.SimHub.Streaming;
 using Quabetia.SimHub.Telemetry;
 using Quabetia.SimHub.Transport;
@@ -143,7 +144,7 @@ namespace Quabetia.SimHub.UI
             // returns early.
             UpdateTelemetry();
 
-            if (Settings.OutputMode == DeviceOutputMode.TelemetryOnly)
+            if (Settings.OutputMode == OutputMode.TelemetryOnly)
             {
                 PreviewImage.Source = null;
                 _bitmap = null;
@@ -385,7 +386,7 @@ namespace Quabetia.SimHub.UI
 
             // Rows are shown only in telemetry-only mode, since that is the only mode that sends
             // them.
-            if (Settings.OutputMode != DeviceOutputMode.TelemetryOnly)
+            if (Settings.OutputMode != OutputMode.TelemetryOnly)
             {
                 TelemetryInfo = "Only sent in wheel display mode.";
                 TelemetryRows.Clear();
