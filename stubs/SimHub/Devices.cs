@@ -55,33 +55,26 @@ namespace SimHub.Plugins.Devices
         Custom
     }
 
-    /// <summary>One page of a device's settings; Control is the WPF content.</summary>
+    /// <summary>
+    /// One page of a device's settings; Control is the WPF content. Order, title, kind and the
+    /// advanced flag place the page in SimHub's list, which the stand-in does not show.
+    /// </summary>
     public class DeviceSettingControl
     {
         public DeviceSettingControl(object control, int order, string title, DeviceSettingControlKind kind, bool isAdvanced)
         {
             Control = control;
-            Order = order;
-            Title = title;
-            Kind = kind;
-            IsAdvanced = isAdvanced;
         }
 
         public object Control { get; private set; }
-        public int Order { get; private set; }
-        public string Title { get; private set; }
-        public DeviceSettingControlKind Kind { get; private set; }
-        public bool IsAdvanced { get; private set; }
     }
 }
 
 namespace SimHub.BitmapDisplay.Core
 {
+    /// <summary>A touch on the display; the stand-in has no touch screen.</summary>
     public class BitmapTouchPoint
     {
-        public bool Pressed;
-        public int X;
-        public int Y;
     }
 
     /// <summary>A display driver; the host opens it, sets its brightness and hands it frames and LEDs.</summary>
@@ -91,12 +84,10 @@ namespace SimHub.BitmapDisplay.Core
         {
             DisplayWidth = width;
             DisplayHeight = height;
-            Name = name;
         }
 
         public int DisplayWidth { get; private set; }
         public int DisplayHeight { get; private set; }
-        public string Name { get; private set; }
 
         protected void SetDisplayWidth(int width) { DisplayWidth = width; }
         protected void SetDisplayHeight(int height) { DisplayHeight = height; }
@@ -130,10 +121,6 @@ namespace SimHub.Plugins.OutputPlugins.GraphicalDash
     /// <summary>SimHub's LED profile driver; the stand-in has no LED editor.</summary>
     public class LedsDriver
     {
-        public LedsDriver(string settingsFile) { SettingsFile = settingsFile; }
-
-        public string SettingsFile { get; private set; }
-
         public void ShowEditorWindow(object owner, string deviceName, string title)
         {
             global::SimHub.Logging.Current.Warn("SimHub stand-in: there is no LED editor for " + deviceName);
@@ -145,7 +132,7 @@ namespace SimHub.Plugins.OutputPlugins.GraphicalDash
     {
         protected BitmapDisplaySettings(string ledSettingsFile)
         {
-            if (!string.IsNullOrEmpty(ledSettingsFile)) LedsDriver = new LedsDriver(ledSettingsFile);
+            if (!string.IsNullOrEmpty(ledSettingsFile)) LedsDriver = new LedsDriver();
             Brightness = 100;
             MaxBrightness = 100;
             RefreshRateLimit = 60;
