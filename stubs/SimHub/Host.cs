@@ -74,6 +74,7 @@ namespace SimHub.Plugins
     /// </summary>
     public class PluginManager
     {
+        /// <summary>The host exists before any plugin type is loaded; see WpfPlaceholders.</summary>
         static PluginManager()
         {
             AppDomain.CurrentDomain.AssemblyResolve += WpfPlaceholders.Resolve;

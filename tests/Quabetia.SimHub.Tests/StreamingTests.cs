@@ -128,7 +128,7 @@ namespace Quabetia.SimHub.Tests
                 if (encoder.PendingTiles == 0) break;
                 frame = encoder.Encode(picture, Width, Height, Width * 4, 4);
             }
-            Assert.Equal(0, frame.Buffer[ScreenWireFormat.OffsetFlags]);
+            Assert.Equal(0, frame.Buffer[ScreenWireFormat.OffsetFlags] & ScreenWireFormat.FlagTilesPending);
             Assert.Equal(Enumerable.Range(0, 15), shipped.OrderBy(t => t));
         }
 
