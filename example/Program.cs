@@ -9,18 +9,21 @@ using System.Threading;
 using GameReaderCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quabetia.SimHub;
 using Quabetia.SimHub.Devices;
 using Quabetia.SimHub.Streaming;
 using Quabetia.SimHub.Telemetry;
+using Quabetia.SimHub.Update;
 using SimHub.Plugins;
 using SimHub.Plugins.Devices;
 
 namespace Quabetia.Example
 {
     /// <summary>
-    /// Plays SimHub's device side for the plugin: loads property values, creates the first
-    /// device of the registry, restores its saved settings, ticks it for a few seconds while the
-    /// speed and RPM change, prints what happened, saves the settings and ends the device.
+    /// Plays SimHub's part for the plugin: loads property values, starts the plugin class,
+    /// creates the first device of the registry, restores its saved settings, ticks both for a
+    /// few seconds while the speed and RPM change, fires the plugin's action once, prints what
+    /// happened, saves the device settings and ends the device, then the plugin.
     /// </summary>
     public static class Program
     {
@@ -38,6 +41,10 @@ namespace Quabetia.Example
             foreach (KeyValuePair<string, object> property in properties) host.SetPropertyValue(property.Key, property.Value);
             int inputsPressed = 0;
             host.InputTriggered += (name, pressed) => { if (pressed) Interlocked.Increment(ref inputsPressed); };
+            DateTime catalogBefore = File.GetLastWriteTimeUtc(PropertyCatalog.DefaultPath);
+            DateTime valuesBefore = File.GetLastWriteTimeUtc(LiveValues.ValuesPath);
+
+            IDataPlugin plugin = StartPlugin(host);
 
             Console.WriteLine("Descriptors:");
             List<DeviceDescriptor> descriptors = new QuabetiaDevicesRegistry().GetDevices().ToList();
@@ -68,7 +75,10 @@ namespace Quabetia.Example
                 // Wheel button 1 pressed for a moment half-way through.
                 if (tick == ticks / 2) usblink_stub_inject(6, 0xC0, new byte[] { 1, 0 }, 2);
                 if (tick == ticks / 2 + 5) usblink_stub_inject(6, 0xC0, new byte[] { 0, 0 }, 2);
+                // The plugin's action, fired as a bound button fires it.
+                if (tick == ticks / 4) host.TriggerAction("QuabetiaPlugin.ExportTelemetryList");
 
+                plugin.DataUpdate(host, ref data);
                 device.DataUpdate(host, ref data);
                 QuabetiaDisplay display = device.Display;
                 if (display != null && display.FramesSent > framesSeen)
@@ -81,12 +91,40 @@ namespace Quabetia.Example
             }
 
             Report(device, wireBytes, rawBytes, inputsPressed);
+            ReportPlugin(plugin, catalogBefore, valuesBefore);
 
             Directory.CreateDirectory(Path.GetDirectoryName(settingsFile));
             File.WriteAllText(settingsFile, device.GetSettings(false, false).ToString());
             Console.WriteLine("Saved settings to " + settingsFile);
             device.End();
+            plugin.End(host);
             return 0;
+        }
+
+        /// <summary>
+        /// Creates and starts the plugin as SimHub does. Main only names the plugin's interfaces:
+        /// under Mono the plugin class loads once the host exists (see the SimHub stand-in).
+        /// </summary>
+        private static IDataPlugin StartPlugin(PluginManager host)
+        {
+            QuabetiaPlugin plugin = new QuabetiaPlugin { PluginManager = host };
+            plugin.Init(host);
+            return plugin;
+        }
+
+        private static void ReportPlugin(IDataPlugin plugin, DateTime catalogBefore, DateTime valuesBefore)
+        {
+            UpdateInfo update = ((QuabetiaPlugin)plugin).AvailableUpdate;
+            Console.WriteLine("Plugin update:   " + (update == null
+                ? "none found by now (installed " + QuabetiaPlugin.PluginVersion + ")"
+                : update.Version + " available (installed " + QuabetiaPlugin.PluginVersion + ")"));
+            string catalog = PropertyCatalog.DefaultPath;
+            Console.WriteLine("Property list:   " + (File.GetLastWriteTimeUtc(catalog) == catalogBefore
+                ? "not written"
+                : catalog + ", " + JObject.Parse(File.ReadAllText(catalog))["properties"].Count() + " properties"));
+            Console.WriteLine("Live values:     " + (File.GetLastWriteTimeUtc(LiveValues.ValuesPath) == valuesBefore
+                ? "not written (no fresh request stood in " + LiveValues.RequestPath + ")"
+                : LiveValues.ValuesPath));
         }
 
         private static void Report(QuabetiaDevice device, long wireBytes, long rawBytes, int inputsPressed)

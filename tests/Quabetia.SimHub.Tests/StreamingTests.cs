@@ -126,9 +126,10 @@ namespace Quabetia.SimHub.Tests
             {
                 shipped.AddRange(Wire.Decode(frame.Buffer, frame.Length).Tiles);
                 if (encoder.PendingTiles == 0) break;
+                Assert.Equal(ScreenWireFormat.FlagTilesPending, frame.Buffer[ScreenWireFormat.OffsetFlags]);
                 frame = encoder.Encode(picture, Width, Height, Width * 4, 4);
             }
-            Assert.Equal(0, frame.Buffer[ScreenWireFormat.OffsetFlags] & ScreenWireFormat.FlagTilesPending);
+            Assert.Equal(ScreenWireFormat.FlagKeyframe, frame.Buffer[ScreenWireFormat.OffsetFlags]);
             Assert.Equal(Enumerable.Range(0, 15), shipped.OrderBy(t => t));
         }
 

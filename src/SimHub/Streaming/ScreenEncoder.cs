@@ -34,6 +34,10 @@ namespace Quabetia.SimHub.Streaming
         private readonly EncodedScreenFrame _result = new EncodedScreenFrame();
         private bool _hasPrevious;
         private bool _needKeyframe = true;
+        /// <summary>
+        /// True from a keyframe's first frame until the frame that leaves nothing pending.
+        /// </summary>
+        private bool _keyframeUnderWay;
         private int _pendingTiles;
         private ushort _sequence;
         private double _ratio = 1.0;
@@ -157,7 +161,10 @@ namespace Quabetia.SimHub.Streaming
 
             // A keyframe split across several frames is only flagged on the frame that leaves
             // nothing pending.
-            return Assemble(selectedCount, rawBytes, isKeyframe && _pendingTiles == 0);
+            _keyframeUnderWay |= isKeyframe;
+            bool completesKeyframe = _keyframeUnderWay && _pendingTiles == 0;
+            if (completesKeyframe) _keyframeUnderWay = false;
+            return Assemble(selectedCount, rawBytes, completesKeyframe);
         }
 
         private void Reconfigure(int width, int height, int stride, int bytesPerPixel)
