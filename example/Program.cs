@@ -115,9 +115,8 @@ namespace Quabetia.Example
         private static void ReportPlugin(IDataPlugin plugin, DateTime catalogBefore, DateTime valuesBefore)
         {
             UpdateInfo update = ((QuabetiaPlugin)plugin).AvailableUpdate;
-            Console.WriteLine("Plugin update:   " + (update == null
-                ? "none found by now (installed " + QuabetiaPlugin.PluginVersion + ")"
-                : update.Version + " available (installed " + QuabetiaPlugin.PluginVersion + ")"));
+            Console.WriteLine("Plugin update:   " + (update == null ? "none found by now" : update.Version + " available")
+                + " (installed " + QuabetiaPlugin.PluginVersion + ")");
             string catalog = PropertyCatalog.DefaultPath;
             Console.WriteLine("Property list:   " + (File.GetLastWriteTimeUtc(catalog) == catalogBefore
                 ? "not written"
