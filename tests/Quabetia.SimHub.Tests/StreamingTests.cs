@@ -109,10 +109,13 @@ namespace Quabetia.SimHub.Tests
             Assert.Equal(Wire.ExpectedPixels(frame, picture, Height), frame.Pixels);
         }
 
-        [Fact]
-        public void KeyframeOverTheBudgetIsSplitWithThePendingFlag()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void KeyframeOverTheBudgetIsSplitWithThePendingFlag(bool partialUpdates)
         {
             ScreenEncoder encoder = Encoder(false);
+            encoder.EnablePartialUpdates = partialUpdates;
             encoder.MaxWireBytesPerFrame = 1200;
             byte[] picture = Picture(0x40);
             List<int> shipped = new List<int>();
@@ -125,7 +128,7 @@ namespace Quabetia.SimHub.Tests
             while (true)
             {
                 shipped.AddRange(Wire.Decode(frame.Buffer, frame.Length).Tiles);
-                if (encoder.PendingTiles == 0) break;
+                if (encoder.PendingTiles == 0 || shipped.Count > 15) break;
                 Assert.Equal(ScreenWireFormat.FlagTilesPending, frame.Buffer[ScreenWireFormat.OffsetFlags]);
                 frame = encoder.Encode(picture, Width, Height, Width * 4, 4);
             }

@@ -107,9 +107,21 @@ namespace Quabetia.SimHub.Devices
 
         public ScreenFrame LastFrame
         {
-            // Returns the shared buffer itself rather than a copy, so callers read it while
-            // SendBitmap may be overwriting it.
-            get { lock (_sync) { return _frame.HasPicture ? _frame : null; } }
+            // Returns a copy taken under the lock, so callers never read it while SendBitmap or
+            // SendLeds is overwriting it.
+            get
+            {
+                lock (_sync)
+                {
+                    if (!_frame.HasPicture) return null;
+                    return new ScreenFrame
+                    {
+                        Width = _frame.Width, Height = _frame.Height, Stride = _frame.Stride,
+                        WriteCount = _frame.WriteCount, Brightness = _frame.Brightness, LedCount = _frame.LedCount,
+                        Pixels = (byte[])_frame.Pixels.Clone(), Leds = (byte[])_frame.Leds.Clone()
+                    };
+                }
+            }
         }
 
         private IDeviceTransport Link { get { return _settings.Transport; } }

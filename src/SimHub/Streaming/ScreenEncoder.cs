@@ -126,13 +126,14 @@ namespace Quabetia.SimHub.Streaming
                 Reconfigure(width, height, stride, bytesPerPixel);
             }
 
-            // With partial updates off, every frame is a keyframe and marks all tiles dirty.
-            bool isKeyframe = _needKeyframe || !_hasPrevious || !EnablePartialUpdates;
+            // With partial updates off, every frame is a keyframe and marks all tiles dirty once the
+            // previous one has shipped whole; until then its remaining tiles go out.
+            bool isKeyframe = _needKeyframe || !_hasPrevious || (!EnablePartialUpdates && _pendingTiles == 0);
             if (isKeyframe)
             {
                 for (int i = 0; i < _tileCount; i++) _dirty[i] = true;
             }
-            else
+            else if (EnablePartialUpdates)
             {
                 MarkChangedTiles(source);
             }

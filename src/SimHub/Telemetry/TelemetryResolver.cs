@@ -184,9 +184,9 @@ namespace Quabetia.SimHub.Telemetry
 
             // Example: raw 12.5 with factor 3.6 and offset 0 gives 45.
             double scaled = number * value.Assignment.Factor + value.Assignment.Offset;
-            // A NaN or infinite result, say from a huge factor, marks the signal unresolved
-            // instead of sending it.
-            if (double.IsNaN(scaled) || double.IsInfinity(scaled))
+            // A NaN result, or one that is infinite as the float it is sent as (say from a huge
+            // factor), marks the signal unresolved instead of sending it.
+            if (double.IsNaN(scaled) || float.IsInfinity((float)scaled))
             {
                 value.Resolved = false;
                 value.Value = 0f;

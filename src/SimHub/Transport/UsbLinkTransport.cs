@@ -163,6 +163,9 @@ namespace Quabetia.SimHub.Transport
             {
                 if (!_connected)
                 {
+                    // A send that found the device gone cleared only the flag; the old device is
+                    // disposed here, before a new one is opened.
+                    TearDown(false);
                     if (!TryOpen())
                     {
                         // Sleep, but stay responsive to shutdown.
@@ -638,8 +641,8 @@ namespace Quabetia.SimHub.Transport
                 }
                 catch (UsbLinkException ex)
                 {
-                    // Only the flag is cleared here; the worker still holds the device and tears
-                    // it down only after its own call fails with code 130.
+                    // Only the flag is cleared here; the worker tears the device down when it
+                    // sees the flag on its next tick.
                     if (ex.Code == 130) _connected = false;
                     // A failed write stops the whole batch, so later pairs in this tick are not
                     // sent.

@@ -196,6 +196,9 @@ namespace Quabetia.SimHub.UI
                 UpdatePreview(frame);
             }
 
+            // An unsupported pixel size keeps the message UpdatePreview showed.
+            if (frame.BytesPerPixel < 2 || frame.BytesPerPixel > 4) return;
+
             ScreenEncoder grid = display.Encoder;
             FrameInfo = string.Format(CultureInfo.InvariantCulture,
                 "{0} x {1} px | stride {2} B | {3} bytes/px in | brightness {4}\n"

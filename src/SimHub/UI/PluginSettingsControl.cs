@@ -49,8 +49,15 @@ namespace Quabetia.SimHub.UI
             RefreshUpdateBanner();
             _plugin.UpdateCheckCompleted += OnUpdateCheckCompleted;
 
-            // Do not keep a dead page subscribed once it is unloaded.
+            // Do not keep a dead page subscribed once it is unloaded; a page shown again subscribes
+            // again and catches up on a check it missed.
             Unloaded += (s, e) => _plugin.UpdateCheckCompleted -= OnUpdateCheckCompleted;
+            Loaded += (s, e) =>
+            {
+                _plugin.UpdateCheckCompleted -= OnUpdateCheckCompleted;
+                _plugin.UpdateCheckCompleted += OnUpdateCheckCompleted;
+                RefreshUpdateBanner();
+            };
         }
 
         void OnUpdateCheckCompleted(object sender, System.EventArgs e)
