@@ -52,7 +52,7 @@ namespace Quabetia.SimHub.Mmf
             get
             {
                 lock (_sync)
-                    return IsOpen && _renderAccessor.ReadByte(724L) != 0;
+                    return IsOpen && _renderAccessor.ReadByte(MmfV3Layout.OffSimHubConnected) != 0;
             }
         }
 
@@ -65,7 +65,7 @@ namespace Quabetia.SimHub.Mmf
                 throw new ArgumentOutOfRangeException("renderWidth", "Render size must be positive.");
             // Checked in long so large sizes cannot overflow int; 1920 x 1080 x 4 = 8294400 bytes
             // is the size of one render buffer.
-            if ((long)renderWidth * renderHeight * 4 > 8294400L)
+            if ((long)renderWidth * renderHeight * 4 > MmfV3Layout.RenderBufferBytes)
                 throw new ArgumentOutOfRangeException("renderWidth", "Requested surface exceeds the 1920x1080x4 buffer.");
 
             lock (_sync)
@@ -75,10 +75,10 @@ namespace Quabetia.SimHub.Mmf
 
                 // Both sizes must match what the other side of the mapping expects, because every
                 // offset below is fixed within them.
-                _indexMmf = MemoryMappedFile.CreateOrOpen(IndexMmfName, 8410L, MemoryMappedFileAccess.ReadWrite);
-                _indexAccessor = _indexMmf.CreateViewAccessor(0, 8410L, MemoryMappedFileAccess.ReadWrite);
-                _renderMmf = MemoryMappedFile.CreateOrOpen(RenderMmfName, 16603161L, MemoryMappedFileAccess.ReadWrite);
-                _renderAccessor = _renderMmf.CreateViewAccessor(0, 16603161L, MemoryMappedFileAccess.ReadWrite);
+                _indexMmf = MemoryMappedFile.CreateOrOpen(IndexMmfName, MmfV3Layout.IndexMmfSize, MemoryMappedFileAccess.ReadWrite);
+                _indexAccessor = _indexMmf.CreateViewAccessor(0, MmfV3Layout.IndexMmfSize, MemoryMappedFileAccess.ReadWrite);
+                _renderMmf = MemoryMappedFile.CreateOrOpen(RenderMmfName, MmfV3Layout.RenderMmfSize, MemoryMappedFileAccess.ReadWrite);
+                _renderAccessor = _renderMmf.CreateViewAccessor(0, MmfV3Layout.RenderMmfSize, MemoryMappedFileAccess.ReadWrite);
 
                 // The request header goes in before the index entry marks the slot active, so a
                 // reader that finds the slot already sees a complete request.
@@ -95,20 +95,20 @@ namespace Quabetia.SimHub.Mmf
 
         private void WriteRequestHeader(int renderWidth, int renderHeight, string startupDashboard)
         {
-            _renderAccessor.Write(0L, 3);
-            _renderAccessor.Write(4L, renderWidth);
-            _renderAccessor.Write(8L, renderHeight);
-            _renderAccessor.Write(12L, (byte)1);
-            WriteAscii(_renderAccessor, 13, 128, startupDashboard);
+            _renderAccessor.Write(MmfV3Layout.OffStructVersion, 3);
+            _renderAccessor.Write(MmfV3Layout.OffRequestedRenderWidthPixels, renderWidth);
+            _renderAccessor.Write(MmfV3Layout.OffRequestedRenderHeightPixels, renderHeight);
+            _renderAccessor.Write(MmfV3Layout.OffRequestDoubleBuffer, (byte)1);
+            WriteAscii(_renderAccessor, MmfV3Layout.OffStartupDashboard, 128, startupDashboard);
             // The counter at 278 starts at 0 here and is raised on every TryReadFrame poll.
-            _renderAccessor.Write(141L, 0);
-            _renderAccessor.Write(145L, (byte)0);
-            _renderAccessor.Write(146L, 5000);
+            _renderAccessor.Write(MmfV3Layout.OffRequestedTouchMode, 0);
+            _renderAccessor.Write(MmfV3Layout.OffEnableTouchTraces, (byte)0);
+            _renderAccessor.Write(MmfV3Layout.OffReadTimeout, 5000);
             // DataDeviceSN is a 64-character UTF-16 string at 150.
-            WriteUnicode(_renderAccessor, 150, 64, "Quabetia.SimHub");
-            _renderAccessor.Write(278L, 0);
+            WriteUnicode(_renderAccessor, MmfV3Layout.OffRequester, 64, "Quabetia.SimHub");
+            _renderAccessor.Write(MmfV3Layout.OffReadCount, 0);
             // The byte at 282 is set to 1 here and cleared back to 0 in Close.
-            _renderAccessor.Write(282L, (byte)1);
+            _renderAccessor.Write(MmfV3Layout.OffRequestActive, (byte)1);
         }
 
         private void PublishIndexEntry()
@@ -117,13 +117,13 @@ namespace Quabetia.SimHub.Mmf
             // first; a free slot needs both an empty serial and a cleared active flag.
             int existing = -1;
             int free = -1;
-            for (int slot = 0; slot < 10; slot++)
+            for (int slot = 0; slot < MmfV3Layout.DeviceEntryCount; slot++)
             {
                 // Each index slot is 841 bytes; 10 slots take 8410 bytes, the size of the index
                 // mapping.
-                int offset = slot * 841;
+                int offset = slot * MmfV3Layout.DeviceEntrySize;
                 string serial = ReadAscii(_indexAccessor, offset, 64);
-                bool active = _indexAccessor.ReadByte(offset + 584) != 0;
+                bool active = _indexAccessor.ReadByte(offset + MmfV3Layout.OffDeviceAvailable) != 0;
 
                 if (serial == _deviceId) { existing = slot; break; }
                 if (free < 0 && !active && string.IsNullOrEmpty(serial)) free = slot;
@@ -133,14 +133,14 @@ namespace Quabetia.SimHub.Mmf
             // When all 10 slots belong to other devices Open fails and IsOpen stays false.
             if (chosen < 0)
                 throw new InvalidOperationException(
-                    "No free device slot left in the MMF V3 index (max " + 10 + ").");
+                    "No free device slot left in the MMF V3 index (max " + MmfV3Layout.DeviceEntryCount + ").");
 
-            int entry = chosen * 841;
+            int entry = chosen * MmfV3Layout.DeviceEntrySize;
             WriteAscii(_indexAccessor, entry, 64, _deviceId);
-            _indexAccessor.Write(entry + 64, _mmfIdentifier1);
-            _indexAccessor.Write(entry + 68, _mmfIdentifier2);
-            WriteAscii(_indexAccessor, entry + 72, 256, "Quabetia virtual screen");
-            _indexAccessor.Write(entry + 584, (byte)1);
+            _indexAccessor.Write(entry + MmfV3Layout.OffMmfIdentifier1, _mmfIdentifier1);
+            _indexAccessor.Write(entry + MmfV3Layout.OffMmfIdentifier2, _mmfIdentifier2);
+            WriteAscii(_indexAccessor, entry + MmfV3Layout.OffDeviceInfo, 256, "Quabetia virtual screen");
+            _indexAccessor.Write(entry + MmfV3Layout.OffDeviceAvailable, (byte)1);
         }
 
         /// <summary>
@@ -158,25 +158,25 @@ namespace Quabetia.SimHub.Mmf
                 if (!IsOpen) return false;
 
                 // The heartbeat is raised on every poll, including polls that return no frame.
-                _renderAccessor.Write(278L, _renderAccessor.ReadInt32(278L) + 1);
+                _renderAccessor.Write(MmfV3Layout.OffReadCount, _renderAccessor.ReadInt32(MmfV3Layout.OffReadCount) + 1);
 
-                int writeCount = _renderAccessor.ReadInt32(1249L);
+                int writeCount = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayWriteCount);
                 if (writeCount == _lastWriteCount) return false;
 
-                int width = _renderAccessor.ReadInt32(1257L);
-                int height = _renderAccessor.ReadInt32(1261L);
-                int stride = _renderAccessor.ReadInt32(1265L);
+                int width = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayRenderedWidthPixels);
+                int height = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayRenderedHeightPixels);
+                int stride = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayBytesPerRow);
                 // A header that is not filled in yet returns false without updating
                 // _lastWriteCount, so the same count is tried again on the next poll.
                 if (width <= 0 || height <= 0 || stride <= 0) return false;
 
-                int dataSize = _renderAccessor.ReadInt32(1253L);
+                int dataSize = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayRenderedDataSize);
                 // For example stride 3200 and height 480 need 1536000 bytes; a smaller positive
                 // DataSize shortens the copy to that size.
                 int required = stride * height;
                 if (dataSize > 0 && dataSize < required) required = dataSize;
                 // Anything larger than one buffer would read past it, so that frame is skipped.
-                if (required > 8294400) return false;
+                if (required > MmfV3Layout.RenderBufferBytes) return false;
 
                 int bufferIndex = PickFreshBuffer();
                 int offset = MmfV3Layout.RenderBufferOffset(bufferIndex);
@@ -190,7 +190,7 @@ namespace Quabetia.SimHub.Mmf
                 frame.Height = height;
                 frame.Stride = stride;
                 frame.WriteCount = writeCount;
-                frame.Brightness = _renderAccessor.ReadInt32(1269L);
+                frame.Brightness = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayBrightness);
                 ReadLeds(frame);
 
                 // The count is stored only after the copy succeeds, so a frame that throws midway
@@ -203,14 +203,14 @@ namespace Quabetia.SimHub.Mmf
         private int PickFreshBuffer()
         {
             // When the two counters differ, the buffer with the higher counter is chosen.
-            int selected = _renderAccessor.ReadInt32(8295801L);
-            int previous = _renderAccessor.ReadInt32(16590333L);
+            int selected = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayRenderBuffer1 + MmfV3Layout.RenderBufferUpdateCountOffset);
+            int previous = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayRenderBuffer2 + MmfV3Layout.RenderBufferUpdateCountOffset);
 
             if (selected != previous)
                 return previous > selected ? 1 : 0;
 
-            int current = _renderAccessor.ReadInt32(1241L);
-            int last = _renderAccessor.ReadInt32(1245L);
+            int current = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayBufferCurrentlyWritten);
+            int last = _renderAccessor.ReadInt32(MmfV3Layout.OffDisplayLastFilledBuffer);
             // With equal counters the index at 1245 may be 1-based (1 or 2), so it is shifted to 0
             // or 1; any other value falls back to 0, and the buffer at 1241 is avoided.
             int normalised = (last >= 1 && last <= 2) ? last - 1 : last;
@@ -221,18 +221,18 @@ namespace Quabetia.SimHub.Mmf
 
         private void ReadLeds(ScreenFrame frame)
         {
-            int ledsWriteCount = _renderAccessor.ReadInt32(16590473L);
-            int desired = _renderAccessor.ReadInt32(16590477L);
+            int ledsWriteCount = _renderAccessor.ReadInt32(MmfV3Layout.OffLedsWriteCount);
+            int desired = _renderAccessor.ReadInt32(MmfV3Layout.OffWrittenLedsCount);
             // LEDs are 3 bytes each, so at most 2048 fit the 6144-byte Leds array; a larger or
             // non-positive count clears LedCount.
-            if (desired <= 0 || desired * 3 > 6144)
+            if (desired <= 0 || desired * 3 > MmfV3Layout.LedsBufferBytes)
             {
                 frame.LedCount = 0;
                 return;
             }
 
-            int selected = _renderAccessor.ReadInt32(16596753L);
-            int previous = _renderAccessor.ReadInt32(16603029L);
+            int selected = _renderAccessor.ReadInt32(MmfV3Layout.OffLedsRenderBuffer1 + MmfV3Layout.LedsBufferBytes);
+            int previous = _renderAccessor.ReadInt32(MmfV3Layout.OffLedsRenderBuffer2 + MmfV3Layout.LedsBufferBytes);
             // The same higher-counter rule as for frames; equal counters pick buffer 0.
             int bufferIndex = previous > selected ? 1 : 0;
 
@@ -252,10 +252,10 @@ namespace Quabetia.SimHub.Mmf
             {
                 if (!IsOpen) return;
                 // Each touch point takes 9 bytes: a pressed flag, then x and y as 32-bit ints.
-                int o = 512 + index * 9;
+                int o = MmfV3Layout.OffCursor1 + index * MmfV3Layout.TouchPointSize;
                 _renderAccessor.Write(o, (byte)(pressed ? 1 : 0));
-                _renderAccessor.Write(o + 1, x);
-                _renderAccessor.Write(o + 5, y);
+                _renderAccessor.Write(o + MmfV3Layout.OffTouchX, x);
+                _renderAccessor.Write(o + MmfV3Layout.OffTouchY, y);
             }
         }
 
@@ -268,10 +268,10 @@ namespace Quabetia.SimHub.Mmf
                 if (!IsOpen) return;
                 // Each action slot is 44 bytes. The counter and action are written before the flag
                 // at o, so a reader seeing the flag also sees both.
-                int o = 548 + slot * 44;
-                int counter = _renderAccessor.ReadInt32(o + 4) + 1;
-                _renderAccessor.Write(o + 4, counter);
-                _renderAccessor.Write(o + 8, (int)action);
+                int o = MmfV3Layout.OffDisplayActionCommand1 + slot * MmfV3Layout.ActionCommandSize;
+                int counter = _renderAccessor.ReadInt32(o + MmfV3Layout.OffActionRequestId) + 1;
+                _renderAccessor.Write(o + MmfV3Layout.OffActionRequestId, counter);
+                _renderAccessor.Write(o + MmfV3Layout.OffActionAction, (int)action);
                 _renderAccessor.Write(o, (byte)1);
             }
         }
@@ -284,21 +284,21 @@ namespace Quabetia.SimHub.Mmf
                 {
                     // Errors are ignored so that a broken view still lets the index slot be freed
                     // and all handles disposed.
-                    try { _renderAccessor.Write(282L, (byte)0); }
+                    try { _renderAccessor.Write(MmfV3Layout.OffRequestActive, (byte)0); }
                     catch (Exception) { }
                 }
                 if (_indexAccessor != null)
                 {
                     try
                     {
-                        for (int slot = 0; slot < 10; slot++)
+                        for (int slot = 0; slot < MmfV3Layout.DeviceEntryCount; slot++)
                         {
-                            int offset = slot * 841;
+                            int offset = slot * MmfV3Layout.DeviceEntrySize;
                             if (ReadAscii(_indexAccessor, offset, 64) == _deviceId)
                             {
                                 // Only the active flag is cleared; the serial stays, so the next
                                 // Open of the same device reuses this slot.
-                                _indexAccessor.Write(offset + 584, (byte)0);
+                                _indexAccessor.Write(offset + MmfV3Layout.OffDeviceAvailable, (byte)0);
                                 break;
                             }
                         }
@@ -379,7 +379,7 @@ namespace Quabetia.SimHub.Mmf
         public int Brightness;
         public int LedCount;
         public byte[] Pixels = new byte[0];
-        public byte[] Leds = new byte[6144];
+        public byte[] Leds = new byte[MmfV3Layout.LedsBufferBytes];
 
         /// <summary>
         /// For example stride 3200 and width 800 give 4 bytes per pixel; 0 while the width is
