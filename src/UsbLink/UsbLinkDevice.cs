@@ -9,7 +9,7 @@ namespace Quabetia.UsbLink
     public sealed class UsbLinkDevice : IDisposable
     {
         /// <summary>Result code of a receive that got no message in time.</summary>
-        private const int NoMessage = 131;
+        private const int NoMessage = Proto.ErrTimeout;
 
         private IntPtr _handle;
 

@@ -4,6 +4,7 @@ using Quabetia.SimHub.Settings;
 using Quabetia.SimHub.Telemetry;
 using Quabetia.SimHub.Transport;
 using Quabetia.SimHub.UI;
+using Quabetia.UsbLink;
 using GameReaderCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -189,8 +190,8 @@ namespace Quabetia.SimHub.Devices
             // Rendered screen maps to wheel mode 1, every other output mode to mode 2; setting the
             // same mode again neither logs nor changes anything.
             byte desired = mode == OutputMode.RenderedScreen
-                ? (byte)1
-                : (byte)2;
+                ? Proto.ModeSimExtern
+                : Proto.ModeSimIntern;
             if (_usb.DesiredMode == desired) return;
 
             _usb.DesiredMode = desired;

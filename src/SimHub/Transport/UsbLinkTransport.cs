@@ -34,7 +34,7 @@ namespace Quabetia.SimHub.Transport
         /// <summary>
         /// The worker reads this once per tick; a change is asserted on the next tick, not at once.
         /// </summary>
-        private volatile byte _desiredMode = 1;   // 1 = external, 0 = normal
+        private volatile byte _desiredMode = Proto.ModeSimExtern;
 
         /// <summary>
         /// Find a specific unit by hardware id, or (0, i.e. the default) any unit.
@@ -212,7 +212,7 @@ namespace Quabetia.SimHub.Transport
 
                     // Wheel-initiated keyframe request (interface 3, ID 0xC0).
                     var pkt = device.Receive(_rxBuffer, 200);
-                    if (pkt != null && pkt.Item1 == 3 && pkt.Item2 == 0xC0)
+                    if (pkt != null && pkt.Item1 == Proto.ChScreen && pkt.Item2 == Proto.ScreenKeyframeReq)
                     {
                         // An empty payload is logged as reason -1.
                         int reason = pkt.Item3.Length > 0 ? pkt.Item3[0] : -1;
@@ -225,7 +225,7 @@ namespace Quabetia.SimHub.Transport
 
                     // Wheel button state (interface 6, ID 0xC0): a little-endian bitmask, bit 0
                     // being button 1. Every bit is reported; the listener drops repeats.
-                    if (pkt != null && pkt.Item1 == 6 && pkt.Item2 == 0xC0)
+                    if (pkt != null && pkt.Item1 == Proto.ChInput && pkt.Item2 == Proto.InputState)
                     {
                         var buttons = ButtonStateReceived;
                         if (buttons != null)
@@ -236,7 +236,7 @@ namespace Quabetia.SimHub.Transport
                     if ((DateTime.UtcNow - lastKeepalive).TotalMilliseconds >= KeepaliveMs)
                     {
                         // ~4 Hz keepalive so the device keeps treating the host as active.
-                        device.Send(5, 2, new byte[] { 0xFF });
+                        device.Send(Proto.ChLed, Proto.LedSetBrightness, new byte[] { 0xFF });
                         lastKeepalive = DateTime.UtcNow;
                     }
 
@@ -247,13 +247,13 @@ namespace Quabetia.SimHub.Transport
                     if (_modeBounceRequested)
                     {
                         _modeBounceRequested = false;
-                        if (_desiredMode != 0)
+                        if (_desiredMode != Proto.ModeNormal)
                         {
                             // The wheel is sent to normal mode only when it is not already meant
                             // to be there. Setting assertedMode to 0 makes the check below send
                             // the desired mode again in the same tick.
-                            device.Request(0, 3, new byte[] { 0 }, 2000);
-                            assertedMode = 0;
+                            device.Request(Proto.ChLink, Proto.LinkSetMode, new byte[] { Proto.ModeNormal }, 2000);
+                            assertedMode = Proto.ModeNormal;
                         }
                     }
 
@@ -266,7 +266,7 @@ namespace Quabetia.SimHub.Transport
                     {
                         lastModeAssert = DateTime.UtcNow;
                         assertedMode = desired;
-                        var ack = device.Request(0, 3, new[] { desired }, 2000);
+                        var ack = device.Request(Proto.ChLink, Proto.LinkSetMode, new[] { desired }, 2000);
                         if (ack.Length < 1 || ack[0] != 0)
                             global::SimHub.Logging.Current.Warn("Quabetia UsbLink: mode assert refused (0x" +
                                 (ack.Length > 0 ? ack[0].ToString("X2") : "??") + ")");
@@ -276,7 +276,7 @@ namespace Quabetia.SimHub.Transport
                 {
                     // Only code 130 ends the session; any other UsbLinkException keeps the device
                     // open and the loop tries again.
-                    if (ex.Code == 130)   // device gone
+                    if (ex.Code == Proto.ErrGone)
                     {
                         global::SimHub.Logging.Current.Warn("Quabetia UsbLink: device gone, reconnecting");
                         TearDown(false);
@@ -371,7 +371,7 @@ namespace Quabetia.SimHub.Transport
                 var device = new UsbLinkDevice(found.path);
                 try
                 {
-                    var ack = device.Request(0, 3, new[] { desiredMode }, 2000);
+                    var ack = device.Request(Proto.ChLink, Proto.LinkSetMode, new[] { desiredMode }, 2000);
                     if (ack.Length < 1 || ack[0] != 0)
                     {
                         global::SimHub.Logging.Current.Warn("Quabetia UsbLink: device refused mode " +
@@ -389,7 +389,7 @@ namespace Quabetia.SimHub.Transport
                 _ledsLogged  = false;
                 global::SimHub.Logging.Current.Info("Quabetia UsbLink: connected to '" + found.name + "' (serial " +
                            found.serial.ToString("X8") + "), " +
-                           (desiredMode == 1
+                           (desiredMode == Proto.ModeSimExtern
                                 ? "external mode active" : "wheel renders itself"));
 
                 // No serial remembered yet: this instance has now claimed the
@@ -429,7 +429,7 @@ namespace Quabetia.SimHub.Transport
         {
             try
             {
-                var rsp = device.Request(0, 1, new byte[0], 2000);
+                var rsp = device.Request(Proto.ChLink, Proto.LinkInfo, new byte[0], 2000);
                 // Byte 0 is a status that must be zero. Byte 15 holds the count of records, and
                 // records start at byte 16.
                 if (rsp.Length < 16 || rsp[0] != 0) return;
@@ -496,7 +496,7 @@ namespace Quabetia.SimHub.Transport
             if (device == null) return;
             if (sendModeNormal)
             {
-                try { device.Request(0, 3, new byte[] { 0 }, 2000); }
+                try { device.Request(Proto.ChLink, Proto.LinkSetMode, new byte[] { Proto.ModeNormal }, 2000); }
                 catch { /* wheel power fell or cable pulled */ }
             }
             device.Dispose();
@@ -571,7 +571,7 @@ namespace Quabetia.SimHub.Transport
 
             // Waits up to 4 s, longer than the other requests, since the reply carries the whole
             // list.
-            var rsp = device.Request(4, 9, new byte[0], 4000);
+            var rsp = device.Request(Proto.ChTele, Proto.TeleGetMap, new byte[0], 4000);
             if (rsp.Length < 5) return null;
             if (rsp[0] != 0) return null;
 
@@ -581,7 +581,7 @@ namespace Quabetia.SimHub.Transport
             // A reply shorter than its declared length throws code 131. This counts as a read
             // failure and not as an empty list.
             if (have < len)
-                throw new UsbLinkException(131,
+                throw new UsbLinkException(Proto.ErrTimeout,
                     "telemetry list came back short (" + have + " of " + len + " bytes)");
             // Zero length means the wheel has no list yet, which is reported as null, the same as
             // a non-zero status.
@@ -618,7 +618,7 @@ namespace Quabetia.SimHub.Transport
                     if (values[next].SendNow) pairs++;
                 if (pairs == 0) continue;
 
-                int needed = pairs * 6;
+                int needed = pairs * Proto.TelePairSize;
                 if (_telePayload.Length < needed) _telePayload = new byte[needed];
                 int p = 0;
                 for (int i = start; i < next; i++)
@@ -631,19 +631,19 @@ namespace Quabetia.SimHub.Transport
                     // BitConverter gives host byte order, which is little-endian on .NET Framework
                     // on x86/x64, and that matches the little-endian signal id.
                     Buffer.BlockCopy(BitConverter.GetBytes(values[i].Value), 0, _telePayload, p + 2, 4);
-                    p += 6;
+                    p += Proto.TelePairSize;
                 }
 
                 try
                 {
-                    device.Send(4, 1, _telePayload, p);
+                    device.Send(Proto.ChTele, Proto.TeleValues, _telePayload, p);
                     Interlocked.Add(ref _bytesQueued, p);
                 }
                 catch (UsbLinkException ex)
                 {
                     // Only the flag is cleared here; the worker tears the device down when it
                     // sees the flag on its next tick.
-                    if (ex.Code == 130) _connected = false;
+                    if (ex.Code == Proto.ErrGone) _connected = false;
                     // A failed write stops the whole batch, so later pairs in this tick are not
                     // sent.
                     break;
@@ -661,21 +661,21 @@ namespace Quabetia.SimHub.Transport
 
             try
             {
-                device.Send(3, 1, frame.Buffer, frame.Length);
+                device.Send(Proto.ChScreen, Proto.ScreenFrame, frame.Buffer, frame.Length);
                 Interlocked.Add(ref _bytesQueued, frame.Length);
             }
             catch (UsbLinkException ex)
             {
                 // Code 11 counts as a drop, and the plugin is asked to requeue instead of retrying
                 // here.
-                if (ex.Code == 11)
+                if (ex.Code == Proto.ErrFull)
                 {
                     // Device rejected the burst; the host should resend/coalesce.
                     FramesDropped++;
                     var req = FrameRequeueNeeded;
                     if (req != null) req();
                 }
-                else if (ex.Code == 130)
+                else if (ex.Code == Proto.ErrGone)
                 {
                     _connected = false;
                 }
@@ -714,11 +714,11 @@ namespace Quabetia.SimHub.Transport
             byte level = (byte)(value < 0 ? 0 : value > 255 ? 255 : value);
             try
             {
-                device.Send(3, 2, new[] { level });
+                device.Send(Proto.ChScreen, Proto.ScreenSetBrightness, new[] { level });
             }
             catch (UsbLinkException ex)
             {
-                if (ex.Code == 130) _connected = false;
+                if (ex.Code == Proto.ErrGone) _connected = false;
             }
         }
 
@@ -753,7 +753,7 @@ namespace Quabetia.SimHub.Transport
 
             try
             {
-                device.Send(5, 1, _ledPayload);
+                device.Send(Proto.ChLed, Proto.LedSetRgb, _ledPayload);
                 Interlocked.Add(ref _bytesQueued, _ledPayload.Length);
 
                 // One line per session, once the device has accepted the colours.
@@ -770,7 +770,7 @@ namespace Quabetia.SimHub.Transport
             }
             catch (UsbLinkException ex)
             {
-                if (ex.Code == 130) _connected = false;
+                if (ex.Code == Proto.ErrGone) _connected = false;
             }
         }
     }
