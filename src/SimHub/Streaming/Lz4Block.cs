@@ -53,13 +53,13 @@ namespace Quabetia.SimHub.Streaming
             // Inputs shorter than 12 bytes are emitted as a single literal run.
             if (sourceLength >= MatchFindLimit)
             {
-                int matchLimit = sourceLength - MatchFindLimit;   // last position a match may START at
-                int mflimit = sourceLength - LastLiterals;        // match end must not pass this
+                int mflimit = sourceLength - MatchFindLimit;      // last position a match may START at
+                int matchLimit = sourceLength - LastLiterals;     // match end must not pass this
                 // Starts at 1 so position 0 remains a literal and a back step cannot go below the
                 // anchor.
                 int pos = 1;
 
-                while (pos < matchLimit)
+                while (pos < mflimit)
                 {
                     int seq = Read32(source, pos);
                     int h = Hash(seq);
@@ -115,9 +115,9 @@ namespace Quabetia.SimHub.Streaming
                     // last literals zone.
                     int matchEnd = pos + MinMatch;
                     int readAt = cand + MinMatch;
-                    // Stopping at mflimit keeps the last 5 bytes as literals, as the block format
+                    // Stopping at matchLimit keeps the last 5 bytes as literals, as the block format
                     // needs.
-                    while (matchEnd < mflimit && source[matchEnd] == source[readAt]) { matchEnd++; readAt++; }
+                    while (matchEnd < matchLimit && source[matchEnd] == source[readAt]) { matchEnd++; readAt++; }
 
                     int matchLengthExtra = matchEnd - pos - MinMatch;
                     if (matchLengthExtra >= MatchLengthMask)
@@ -140,7 +140,7 @@ namespace Quabetia.SimHub.Streaming
                     anchor = pos;
 
                     // Index the position right after the match, then continue one further.
-                    if (pos < matchLimit)
+                    if (pos < mflimit)
                     {
                         hashTable[Hash(Read32(source, pos))] = pos + 1;
                         pos++;
