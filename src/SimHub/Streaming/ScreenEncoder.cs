@@ -30,7 +30,7 @@ namespace Quabetia.SimHub.Streaming
         /// <summary>
         /// Hash table handed to the LZ4 compressor, allocated once and reused for every frame.
         /// </summary>
-        private readonly int[] _hashTable = new int[16384];
+        private readonly int[] _hashTable = new int[Lz4Block.HashTableSize];
         private readonly EncodedScreenFrame _result = new EncodedScreenFrame();
         private bool _hasPrevious;
         private bool _needKeyframe = true;
