@@ -54,14 +54,13 @@ namespace Quabetia.SimHub.Devices
         // A descriptor per product, each carrying its own factory.
         private static DeviceDescriptor CreateDescriptor(QuabetiaDeviceModel model)
         {
-            var captured = model;
             return new DeviceDescriptor
             {
                 Name = model.ProductName,
                 Brand = model.Brand,
                 DeviceTypeID = model.DeviceTypeId,
                 MaximumInstances = model.MaximumInstances,
-                Factory = () => new QuabetiaDevice(captured),
+                Factory = () => new QuabetiaDevice(model),
                 CanSkipVariant = true,
                 CanExportAsPreset = true,
                 CanDefineDefaults = true,
